@@ -39,7 +39,7 @@ def is_cipher(value):
 def decrypt(value):
     try:
         raw = base64.b64decode(value.split(value[0])[1], validate=True)
-    except ValueError:
+    except (ValueError, IndexError):
         raw = b''
     nonce, tag, body = raw[:16], raw[16:32], raw[32:]
     if len(raw) < 32 or not hmac.compare_digest(tag, hmac.new(KEY, nonce + body, hashlib.sha256).digest()[:16]):
@@ -95,7 +95,7 @@ def slb_decrypt(api_name, body):
         return dict(answer, error_code='10000', error_msg='unknown field: %s' % api_name)
     try:
         return dict(answer, order_info={api_name: decrypt(body.get('EncrypeValue') or '')})
-    except (ValueError, IndexError) as error:
+    except ValueError as error:
         return dict(answer, error_code='10001', error_msg=str(error))
 
 
@@ -109,7 +109,7 @@ def gateway(fields):
         return error(10001, 'unknown type: %s' % fields.get('type'))
     try:
         items = [dict(item, decrypted_data=decrypt(item['encrypted_data'])) for item in json.loads(fields['data_list'])]
-    except (ValueError, KeyError, TypeError, IndexError) as failure:
+    except (ValueError, KeyError, TypeError) as failure:
         return error(10000, 'data_list: %s' % failure)
     return {'open_decrypt_batch_response': {'data_decrypt_list': items}}
 
