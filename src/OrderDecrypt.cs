@@ -27,8 +27,8 @@ namespace Torvoza.Kingshop.Api.PDDSafe
         #region 接口加解密
 
         /// <summary>
-        /// All errors are swallowed and an empty list is returned, so callers cannot tell a failure
-        /// from an empty result. The response code is not checked.
+        /// A non-blank code other than "0" counts as failure, and msg becomes the exception text.
+        /// Errors propagate to the caller.
         /// </summary>
         public List<orderSensitiveInfo> EncryptValue(List<orderSensitiveInfo> orderIds, string sessionKey, string newApiUrl = "")
         {
@@ -41,13 +41,17 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                 });
                 string jsonResult = _apiClientEncrypt.DoPostByPDDCloudService(para, "/api/kingshop/EncryptValue", newApiUrl, string.Empty);
                 var result = JsonConvert.DeserializeObject<CryptResponse>(jsonResult);
+                if (!string.IsNullOrWhiteSpace(result.code) && result.code.Trim() != "0")
+                {
+                    throw new Exception(result.msg);
+                }
                 if (result.orderSensitiveInfo == null)
                     result.orderSensitiveInfo = new List<orderSensitiveInfo>();
                 return result.orderSensitiveInfo;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return new List<orderSensitiveInfo>();
+                throw ex;
             }
 
         }
@@ -189,7 +193,7 @@ namespace Torvoza.Kingshop.Api.PDDSafe
         }
 
         /// <summary>
-        /// Like EncryptValue, any failure yields an empty list.
+        /// Like EncryptValue, any failure propagates to the caller.
         /// </summary>
         public List<orderSensitiveInfo> CalculateStringIndex(List<orderSensitiveInfo> orderIds,
             string sessionKey, string newApiUrl = "")
@@ -204,13 +208,17 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                 string json = JsonConvert.SerializeObject(request);
                 string jsonResult = _apiClientEncrypt.DoPostByPDDCloudService(json, "/api/kingshop/CalculateStringIndex", newApiUrl, string.Empty);
                 var result = JsonConvert.DeserializeObject<CryptResponse>(jsonResult);
+                if (!string.IsNullOrWhiteSpace(result.code) && result.code.Trim() != "0")
+                {
+                    throw new Exception(result.msg);
+                }
                 if (result.orderSensitiveInfo == null)
                     result.orderSensitiveInfo = new List<orderSensitiveInfo>();
                 return result.orderSensitiveInfo;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return new List<orderSensitiveInfo>();
+                throw ex;
             }
         }
 
@@ -233,6 +241,11 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                 });
 
                 string jsonResult = _apiClientEncrypt.DoPostByPDDCloudService(para, "/api/kingshop/WaybillTypeReport", newApiUrl, string.Empty);
+                var result = JsonConvert.DeserializeObject<CryptResponse>(jsonResult);
+                if (!string.IsNullOrWhiteSpace(result.code) && result.code.Trim() != "0")
+                {
+                    throw new Exception(result.msg);
+                }
             }
             catch (Exception ex)
             {

@@ -100,12 +100,16 @@ namespace Torvoza.Kingshop.Api.PDDSafe.Tests
         }
 
         [Fact]
-        public void WaybillTypeReportCompletesAndThrowsWhenTheServiceIsAway()
+        public void WaybillTypeReportCompletesAndCallsThrowWhenTheServiceFails()
         {
             _orderDecrypt.WaybillTypeReport(new List<string> { "260801-001", "260801-002" }, 1, "token", _standIn.Url);
+            Assert.Equal("order_sn_list is empty", Assert.Throws<Exception>(() => _orderDecrypt.WaybillTypeReport(new List<string>(), 1, "token", _standIn.Url)).Message);
+            Assert.Equal("AccessToken is blank", Assert.Throws<Exception>(() => _orderDecrypt.EncryptValue(Orders(), " ", _standIn.Url)).Message);
+            Assert.Equal("AccessToken is blank", Assert.Throws<Exception>(() => _orderDecrypt.CalculateStringIndex(Orders(), " ", _standIn.Url)).Message);
 
             Assert.ThrowsAny<WebException>(() => _orderDecrypt.WaybillTypeReport(new List<string> { "260801-001" }, 1, "token", Unreachable));
-            Assert.Empty(_orderDecrypt.EncryptValue(Orders(), "token", Unreachable));
+            Assert.ThrowsAny<WebException>(() => _orderDecrypt.EncryptValue(Orders(), "token", Unreachable));
+            Assert.ThrowsAny<WebException>(() => _orderDecrypt.CalculateStringIndex(Orders(), "token", Unreachable));
         }
 
         [Fact]
