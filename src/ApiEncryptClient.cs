@@ -87,9 +87,9 @@ namespace Torvoza.Kingshop.Api.PDDSafe
             // Empty parts are dropped, so adjacent markers add no segments. For example,
             // "#AAAA#123#" splits into "AAAA" and "123".
             var result = data.Split(sp, StringSplitOptions.RemoveEmptyEntries);
-            long timeStrap = 0;
+            long timeStamp = 0;
             // The last non-empty segment must parse as a long, otherwise the value is rejected.
-            if (result == null || result.Length < 2 || !long.TryParse(result[result.Length - 1], out timeStrap))
+            if (result == null || result.Length < 2 || !long.TryParse(result[result.Length - 1], out timeStamp))
             {
                 return false;
             }
@@ -218,11 +218,11 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                 query.Length--;
             }
             var param = query.ToString();
-            var retryCont = 3;
+            var retryCount = 3;
             var result = string.Empty;
-            while (retryCont > 0)
+            while (retryCount > 0)
             {
-                retryCont--;
+                retryCount--;
                 try
                 {
                     using (System.Net.WebClient webclient = new System.Net.WebClient())
@@ -238,7 +238,7 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                 }
                 catch
                 {
-                    if (retryCont <= 0)
+                    if (retryCount <= 0)
                         throw;
                     var time = new TimeSpan(0, 0, 3);
                     System.Threading.Thread.Sleep(time);
