@@ -23,8 +23,6 @@ namespace Torvoza.Kingshop.Api.PDDSafe
         /// </summary>
         public string DoPostByPDDCloudService(string data, string apiName, string newPDDServiceUrl,string strDecryptAuthString)
         {
-            string param = data;
-            string result = string.Empty;
             try
             {
                 using (WebClientEx webclient = new WebClientEx())
@@ -41,13 +39,12 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                     string strPati = PDD.Get_patiForWait();
                     webclient.Headers.Add("X-PDD-Pati", strPati);
                     webclient.Headers.Add("X-PDD-PageCode", PDD.PageCode);
-                    byte[] btArray = System.Text.Encoding.UTF8.GetBytes(param);
+                    byte[] btArray = System.Text.Encoding.UTF8.GetBytes(data);
                     // 5000 ms applies both to the connect timeout and to each read or write,
                     // through WebClientEx.
                     webclient.Timeout = 5 * 1000;
                     byte[] responseArray = webclient.UploadData((string.IsNullOrWhiteSpace(newPDDServiceUrl) ? PDDCloudServiceUrl : newPDDServiceUrl) + apiName, "POST", btArray);
-                    result = System.Text.Encoding.UTF8.GetString(responseArray);
-                    return result;
+                    return System.Text.Encoding.UTF8.GetString(responseArray);
                 }
             }
             catch (Exception ex)
@@ -176,7 +173,6 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                 query.Length--;
             }
             var param = string.Format("accessToken=Torvoza&url={0}&method=POST&data={1}", System.Web.HttpUtility.UrlEncode(APIURL), System.Web.HttpUtility.UrlEncode(query.ToString()));
-            string result = string.Empty;
             using (System.Net.WebClient webclient = new System.Net.WebClient())
             {
                 webclient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
@@ -192,8 +188,7 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                 var btArray = Encoding.UTF8.GetBytes(param);
                 var responseArray = webclient.UploadData((string.IsNullOrWhiteSpace(newPDDServiceUrl) ? PDDCloudServiceUrl : newPDDServiceUrl) + "/api/kingshop/GetResponseString", "POST", btArray);
                 // The response is decoded with the given encoding, which defaults to UTF-8.
-                result = encoding.GetString(responseArray);
-                return result;
+                return encoding.GetString(responseArray);
             }
         }
 

@@ -161,8 +161,7 @@ namespace Torvoza.Kingshop.Api.PDDSafe
             {
                 string para = JsonConvert.SerializeObject(request);
                 string jsonResult = _apiClientEncrypt.DoPostByPDDCloudService(para, "/pdd/control/decrypt/v1/" + apiName, newApiUrl, string.Empty);
-                var result = JsonConvert.DeserializeObject<PDDOuterSystemDeCryptResponse>(jsonResult);
-                return result;
+                return JsonConvert.DeserializeObject<PDDOuterSystemDeCryptResponse>(jsonResult);
             }
             catch (Exception ex)
             {
@@ -183,8 +182,7 @@ namespace Torvoza.Kingshop.Api.PDDSafe
             {
                 string para = JsonConvert.SerializeObject(request);
                 string jsonResult = _apiClientEncrypt.DoPostByPDDCloudService(para, "/pdd/control/decrypt/v1/" + apiName, newApiUrl, strDecryptAuthString);
-                var result = JsonConvert.DeserializeObject<PDDOuterSystemDeCryptResponse>(jsonResult);
-                return result;
+                return JsonConvert.DeserializeObject<PDDOuterSystemDeCryptResponse>(jsonResult);
             }
             catch (Exception ex)
             {
@@ -294,8 +292,7 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                 }
             }
             sb.Append(secret ?? string.Empty);
-            string sign = FormsAuthentication.HashPasswordForStoringInConfigFile(sb.ToString(), "MD5").ToUpper();
-            return sign;
+            return FormsAuthentication.HashPasswordForStoringInConfigFile(sb.ToString(), "MD5").ToUpper();
         }
         #endregion
     }
