@@ -69,7 +69,7 @@ namespace Torvoza.Kingshop.Api.PDDSafe
         {
             if (Environment.Is64BitProcess)
             {
-                //判断PDD动态链接库是                 否是64位
+                //判断PDD动态链接库是否是64位
                 IntPtr ret = PDD64.get_pati();
                 return Marshal.PtrToStringAnsi(ret);
             }
